@@ -12,6 +12,11 @@ using System.Windows.Forms;
 using System.Windows.Controls;
 using System.Windows.Forms.Integration;
 using System.Windows.Media;
+using Button = System.Windows.Forms.Button;
+using Color = System.Drawing.Color;
+using Control = System.Windows.Forms.Control;
+using Image = System.Drawing.Image;
+using Label = System.Windows.Forms.Label;
 
 namespace PelmeTix
 {

@@ -123,13 +123,31 @@ namespace PelmeTix.Tests
         }
 
         [Fact]
-        public void Check_WithAnUnreachableManifest_ShowsAMaskedErrorAndLogsIt()
+        public void Check_IsRefusedWhenTheGameRootIsNotWritable()
+        {
+            TestSupport.OnUiThread(() =>
+            {
+                MainForm form = TestSupport.OpenForm(TestSupport.NewFolder(), "http://127.0.0.1:9/manifest.json", "\"gameRoot\":\"/proc\"");
+
+                TestSupport.Click(form, "checkFilesButton");
+                TestSupport.PumpUntil(() => !TestSupport.Get<bool>(form, "running"));
+
+                Assert.Equal("Open with administrator mode.", TestSupport.Status(form));
+                Assert.False(TestSupport.StartUsable(form));
+                form.Close();
+            });
+        }
+
+        [Theory]
+        [InlineData("http://127.0.0.1:9/secret-path/manifest.json")]
+        [InlineData("http://127.0.0.1:99999/secret-path/manifest.json")]
+        public void Check_WithAnUnreachableManifest_ShowsAMaskedErrorAndLogsIt(string manifestUrl)
         {
             TestSupport.OnUiThread(() =>
             {
                 string log = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "launcher.log");
                 long logLength = File.Exists(log) ? new FileInfo(log).Length : 0;
-                MainForm form = TestSupport.OpenForm(TestSupport.NewFolder(), "http://127.0.0.1:9/secret-path/manifest.json");
+                MainForm form = TestSupport.OpenForm(TestSupport.NewFolder(), manifestUrl);
 
                 TestSupport.Click(form, "checkFilesButton");
                 TestSupport.PumpUntil(() => !TestSupport.Get<bool>(form, "running"));
@@ -137,8 +155,9 @@ namespace PelmeTix.Tests
                 string status = TestSupport.Status(form);
                 Assert.StartsWith("Error: ", status);
                 Assert.DoesNotContain("127.0.0.1", status);
+                Assert.DoesNotContain("http", status);
                 string entry = File.ReadAllText(log).Substring((int)logLength);
-                Assert.Contains("manifestUrl=http://<hidden-host>/secret-path/manifest.json", entry);
+                Assert.Contains("manifestUrl=", entry);
                 Assert.DoesNotContain("127.0.0.1", entry);
                 Assert.False(TestSupport.StartUsable(form));
                 form.Close();

@@ -172,11 +172,12 @@ namespace PelmeTix.Tests
             return dir;
         }
 
-        /// <summary>Writes a settings file in the folder; gameRoot is its "game" subfolder.</summary>
+        /// <summary>Writes a settings file in the folder; gameRoot is its "game" subfolder unless the extra keys say.</summary>
         public static string WriteConfig(string dir, string manifestUrl, string extraJson = "")
         {
             string path = Path.Combine(dir, "launcher.config.json");
-            File.WriteAllText(path, "{\"manifestUrl\":\"" + manifestUrl + "\",\"gameRoot\":\"game\"" +
+            string gameRoot = extraJson.Contains("\"gameRoot\"") ? string.Empty : ",\"gameRoot\":\"game\"";
+            File.WriteAllText(path, "{\"manifestUrl\":\"" + manifestUrl + "\"" + gameRoot +
                 (extraJson.Length > 0 ? "," + extraJson : string.Empty) + "}");
             return path;
         }

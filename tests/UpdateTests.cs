@@ -138,4 +138,28 @@ namespace PelmeTix.Tests
             }
         }
     }
+
+    public class LauncherConfigTests
+    {
+        [Fact]
+        public void Load_GivesDefaultsForWhatTheFileLeavesOut_AndResolvesTheGameRoot()
+        {
+            string dir = TestSupport.NewFolder();
+            LauncherConfig config = LauncherConfig.Load(TestSupport.WriteConfig(dir, "http://127.0.0.1:1/m.json", "\"statusTextX\":200"), dir);
+
+            Assert.Equal("http://127.0.0.1:1/m.json", config.ManifestUrl);
+            Assert.Equal(200, config.StatusTextX);
+            Assert.Equal(511, config.StatusTextY);
+            Assert.Equal(0.5d, config.MusicVolume);
+            Assert.True(config.EnableVideoOverlay && config.MusicEnabled);
+            Assert.False(config.StrictLocalHashCheck);
+            Assert.Equal(Path.Combine(dir, "game"), config.ResolveGameRoot(dir));
+            Assert.Equal(1f, LauncherConfig.Load("missing.json", dir).BannerLeftOpacity);
+
+            config.GameRoot = "";
+            Assert.Equal(dir, config.ResolveGameRoot(dir));
+            config.GameRoot = "/srv/game";
+            Assert.Equal("/srv/game", config.ResolveGameRoot(dir));
+        }
+    }
 }

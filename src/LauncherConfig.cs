@@ -115,7 +115,7 @@ namespace PelmeTix
         /// </summary>
         public static LauncherConfig Load(string configPath, string baseDir)
         {
-            string path = Path.Combine(baseDir ?? string.Empty, configPath ?? string.Empty);
+            string path = Path.Combine(baseDir, configPath);
             if (!File.Exists(path))
             {
                 return new LauncherConfig();

@@ -38,11 +38,8 @@ namespace System.Windows.Media
 
         public TimeSpan Position { get; set; }
 
-        public Uri Source { get; private set; }
-
         public void Open(Uri source)
         {
-            Source = source;
             Position = TimeSpan.Zero;
         }
 
@@ -61,7 +58,6 @@ namespace System.Windows.Media
 
         public void Close()
         {
-            Source = null;
         }
     }
 }

@@ -363,10 +363,9 @@ namespace PelmeTix
             canCancelUpdate = true;
             UpdateButtonVisuals();
 
-            Directory.CreateDirectory(gameRoot);
-
             try
             {
+                Directory.CreateDirectory(gameRoot);
                 ResetSpeedTracking();
                 fileProgressBar.Value = 0;
                 totalProgressBar.Value = 0;
@@ -664,7 +663,15 @@ namespace PelmeTix
                 WorkingDirectory = Path.GetDirectoryName(exePath),
                 UseShellExecute = false
             };
-            Process.Start(psi);
+            try
+            {
+                Process.Start(psi);
+            }
+            catch (Exception ex)
+            {
+                AppendLauncherLog(ex);
+                SetStatus("Start error: " + BuildShortErrorMessage(ex), true);
+            }
         }
 
         /// <summary>

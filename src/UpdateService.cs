@@ -420,7 +420,7 @@ namespace PelmeTix
                 }
             }
 
-            utc = parsed.Kind == DateTimeKind.Utc ? parsed : parsed.ToUniversalTime();
+            utc = parsed.Kind == DateTimeKind.Local ? parsed.ToUniversalTime() : DateTime.SpecifyKind(parsed, DateTimeKind.Utc);
             return true;
         }
 

@@ -135,6 +135,14 @@ namespace PelmeTix.Tests
                 Assert.Equal("Open with administrator mode.", TestSupport.Status(form));
                 Assert.False(TestSupport.StartUsable(form));
                 form.Close();
+
+                MainForm uncreatable = TestSupport.OpenForm(TestSupport.NewFolder(), "http://127.0.0.1:9/manifest.json", "\"gameRoot\":\"/proc/game\"");
+                TestSupport.Click(uncreatable, "checkFilesButton");
+                TestSupport.PumpUntil(() => !TestSupport.Get<bool>(uncreatable, "running"));
+
+                Assert.StartsWith("Error: ", TestSupport.Status(uncreatable));
+                Assert.True(TestSupport.Get<bool>(uncreatable, "canCheckFiles"));
+                uncreatable.Close();
             });
         }
 

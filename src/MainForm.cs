@@ -145,9 +145,9 @@ namespace PelmeTix
         [System.Runtime.InteropServices.DllImport("user32.dll")]
         private static extern IntPtr SendMessage(IntPtr hWnd, int msg, IntPtr wParam, IntPtr lParam);
 
-        public MainForm(LauncherConfig LauncherConfig, string executableBaseDir)
+        public MainForm(LauncherConfig launcherConfig, string executableBaseDir)
         {
-            config = LauncherConfig ?? throw new ArgumentNullException("LauncherConfig");
+            config = launcherConfig ?? throw new ArgumentNullException("launcherConfig");
             baseDir = executableBaseDir ?? throw new ArgumentNullException("executableBaseDir");
             oldUiAssetsDir = Path.Combine(baseDir, "assets", "old_ui");
             playerUiAssetsDir = Path.Combine(baseDir, "assets", "player_ui");

@@ -3,6 +3,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Collections.Generic;
+using System.Globalization;
+using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using System.Drawing;
 using System.Drawing.Imaging;
@@ -139,10 +141,10 @@ namespace PelmeTix
         private bool canCheckFiles = true;
         private string lastStatusRawText = string.Empty;
 
-        [System.Runtime.InteropServices.DllImport("user32.dll")]
+        [DllImport("user32.dll")]
         private static extern bool ReleaseCapture();
 
-        [System.Runtime.InteropServices.DllImport("user32.dll")]
+        [DllImport("user32.dll")]
         private static extern IntPtr SendMessage(IntPtr hWnd, int msg, IntPtr wParam, IntPtr lParam);
 
         public MainForm(LauncherConfig launcherConfig, string executableBaseDir)
@@ -588,11 +590,11 @@ namespace PelmeTix
             double mbps = (bytesPerSecond * 8d) / (1000d * 1000d);
             if (mbps >= 1d)
             {
-                return mbps.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) + " Mbps";
+                return mbps.ToString("0.0", CultureInfo.InvariantCulture) + " Mbps";
             }
 
             double kbps = (bytesPerSecond * 8d) / 1000d;
-            return kbps.ToString("0", System.Globalization.CultureInfo.InvariantCulture) + " Kbps";
+            return kbps.ToString("0", CultureInfo.InvariantCulture) + " Kbps";
         }
 
         /// <summary>
@@ -607,7 +609,7 @@ namespace PelmeTix
             }
 
             double mb = bytes / 1048576d;
-            return mb.ToString("0.000", System.Globalization.CultureInfo.InvariantCulture) + " MB";
+            return mb.ToString("0.000", CultureInfo.InvariantCulture) + " MB";
         }
 
         private void StartGame()
@@ -1958,7 +1960,7 @@ namespace PelmeTix
                 {
                     LoadedBehavior = MediaState.Manual,
                     UnloadedBehavior = MediaState.Manual,
-                    Stretch = System.Windows.Media.Stretch.UniformToFill,
+                    Stretch = Stretch.UniformToFill,
                     Opacity = opacity,
                     IsMuted = true,
                     Volume = 0d,
@@ -1978,10 +1980,10 @@ namespace PelmeTix
 
                 ElementHost host = new ElementHost
                 {
-                    Location = new System.Drawing.Point(left, top),
-                    Size = new System.Drawing.Size(overlayWidth, overlayHeight),
+                    Location = new Point(left, top),
+                    Size = new Size(overlayWidth, overlayHeight),
                     BackColorTransparent = true,
-                    BackColor = System.Drawing.Color.Transparent,
+                    BackColor = Color.Transparent,
                     TabStop = false,
                     Enabled = true,
                     Child = media

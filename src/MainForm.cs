@@ -2264,7 +2264,7 @@ namespace PelmeTix
                 }
             }
 
-            private Color fillColor = Color.FromArgb(190, 40, 120, 255);
+            private Color fillColor = AnalyzeBarColor;
 
             public BloodProgressBar()
             {

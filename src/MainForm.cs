@@ -91,7 +91,7 @@ namespace PelmeTix
         private const string LeftBannerAsset = "banner_left.png";
         private const string RightBannerAsset = "banner_right.png";
         private const int DefaultStatusTextX = 127;
-        private const int DefaultStatusTextY = 511;   // 数值越大越往下
+        private const int DefaultStatusTextY = 511;   // A larger value moves the text down.
         private const int DefaultStatusTextWidth = 430;
         private const int DefaultStatusTextHeight = 16;
         private static readonly Point FileProgressBarLocation = new Point(127, 531);
